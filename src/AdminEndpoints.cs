@@ -77,6 +77,7 @@ public static partial class AdminEndpoints
         };
 
         await repository.CreateStreamAsync(stream);
+        streamManager.StartStream(stream);
 
         return Results.Created($"/admin/streams/{request.StreamId}", stream);
     }
@@ -309,6 +310,7 @@ public static partial class AdminEndpoints
         }
 
         await repository.SetStreamEnabledAsync(streamId, false);
+        streamManager.SetStreamEnabled(stream, false);
 
         return Results.Ok(new { streamId, enabled = false });
     }
@@ -325,6 +327,7 @@ public static partial class AdminEndpoints
         }
 
         await repository.SetStreamEnabledAsync(streamId, true);
+        streamManager.SetStreamEnabled(stream, true);
 
         return Results.Ok(new { streamId, enabled = true });
     }

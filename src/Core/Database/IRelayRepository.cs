@@ -1,0 +1,9 @@
+using LorvivioStreams.Core.Models;
+
+namespace LorvivioStreams.Core.Database;
+
+public interface IRelayRepository
+{
+    /// <summary>Stores the config and returns its new id.</summary>
+    Task<long> CreateRelayConfigAsync(RelayConfig relay);
+}
