@@ -7,6 +7,7 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSingleton(sp => new SqliteRepository(sp.GetRequiredService<IConfiguration>().GetConnectionString("Streams")!));
 builder.Services.AddSingleton<IStreamRepository>(sp => sp.GetRequiredService<SqliteRepository>());
 builder.Services.AddSingleton<IRelayRepository>(sp => sp.GetRequiredService<SqliteRepository>());
+builder.Services.AddHttpClient("relay", client => client.Timeout = Timeout.InfiniteTimeSpan);
 builder.Services.AddSingleton<StreamManager>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<StreamManager>());
 

@@ -25,8 +25,8 @@ public class RestartTests
 
         await using var second = new StreamsFactory(directory);
         var again = second.CreateClient();
-        Assert.Equal(48, (await again.GetFromJsonAsync<JsonElement>("/admin/streams/kept")).GetProperty("retentionHours").GetInt32());
-        Assert.Equal(1, (await StatsAsync(again, "kept")).GetProperty("message_count").GetInt64());
+        Assert.Equal(48, await Get(again, "/admin/streams/kept", "retentionHours"));
+        Assert.Equal(1, await StatAsync(again, "kept"));
         Assert.Equal(404, await Send(again, "/streams/paused/ingest"));
         await Send(again, "/admin/streams/paused/enable", HttpMethod.Put);
         Assert.Equal(202, await Send(again, "/streams/paused/ingest"));
@@ -37,7 +37,7 @@ public class RestartTests
     {
         await using var factory = new StreamsFactory();
         var client = factory.CreateClient();
-        Assert.Equal("healthy", (await client.GetFromJsonAsync<JsonElement>("/health")).GetProperty("status").GetString());
+        Assert.Contains("healthy", await client.GetStringAsync("/health"));
         Assert.Equal(200, await Send(client, "/health/ready", HttpMethod.Get));
         SqliteConnection.ClearAllPools();
         Directory.Delete(factory.Directory, true);

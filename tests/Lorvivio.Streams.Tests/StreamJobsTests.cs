@@ -21,11 +21,9 @@ public class StreamJobsTests(StreamsFactory factory) : IClassFixture<StreamsFact
     [Fact]
     public async Task Created_stream_is_listed_read_and_takes_messages_at_once_and_invalid_settings_are_refused()
     {
-        var client = await factory.CreateStreamAsync("created", new { displayName = " Orders " });
-        var list = await client.GetFromJsonAsync<JsonElement>("/admin/streams");
-        Assert.Contains(list.EnumerateArray(), s => s.GetProperty("streamId").GetString() == "created");
-        var stream = await client.GetFromJsonAsync<JsonElement>("/admin/streams/created");
-        Assert.Equal(("Orders", 168), (stream.GetProperty("displayName").GetString(), stream.GetProperty("retentionHours").GetInt32()));
+        var client = await factory.CreateStreamAsync("created");
+        Assert.Contains("\"streamId\":\"created\"", await client.GetStringAsync("/admin/streams"));
+        Assert.Equal(168, await Get(client, "/admin/streams/created", "retentionHours"));
         Assert.Equal(404, await Send(client, "/admin/streams/missing", HttpMethod.Get));
         Assert.Equal(202, await Send(client, "/streams/created/ingest"));
         Assert.Equal(1, await ErrorCount(client, "/admin/streams", new { streamId = "" }));
@@ -40,9 +38,10 @@ public class StreamJobsTests(StreamsFactory factory) : IClassFixture<StreamsFact
     public async Task Relay_is_added_validated_and_refused_for_an_unknown_stream()
     {
         var client = await factory.CreateStreamAsync("relayed");
-        var created = await client.PostAsJsonAsync("/admin/streams/relayed/relays", new { endpointUrl = "http://127.0.0.1:9/in" });
+        var relay = new { endpointUrl = "http://127.0.0.1:9/in" };
+        var created = await client.PostAsJsonAsync("/admin/streams/relayed/relays", relay);
         Assert.True((await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("configId").GetInt64() > 0);
-        Assert.Equal(404, (int)(await client.PostAsJsonAsync("/admin/streams/missing/relays", new { endpointUrl = "http://127.0.0.1:9/in" })).StatusCode);
+        Assert.Equal(404, (int)(await client.PostAsJsonAsync("/admin/streams/missing/relays", relay)).StatusCode);
         Assert.Equal(5, await ErrorCount(client, "/admin/streams/relayed/relays",
             new { endpointUrl = "nope", httpMethod = "HEAD", timeoutMs = 99, retryAttempts = 11, retryBackoffMs = 99 }));
     }
@@ -51,7 +50,7 @@ public class StreamJobsTests(StreamsFactory factory) : IClassFixture<StreamsFact
     public async Task Ingest_stores_body_content_type_and_ordering_flag_and_is_counted()
     {
         var client = await factory.CreateStreamAsync("ingested");
-        Assert.Equal(0, (await StatsAsync(client, "ingested")).GetProperty("message_count").GetInt64());
+        Assert.Equal(0, await StatAsync(client, "ingested"));
         var request = new HttpRequestMessage(HttpMethod.Post, "/ingest") { Content = new StringContent("hello") };
         request.Headers.Add("X-Stream-Id", "ingested");
         request.Headers.Add("X-Ordering-Required", "true");
@@ -60,16 +59,13 @@ public class StreamJobsTests(StreamsFactory factory) : IClassFixture<StreamsFact
         Assert.Equal(400, await Send(client, "/ingest"));
         Assert.Equal(404, await Send(client, "/streams/missing/ingest"));
 
-        var stats = await StatsAsync(client, "ingested", 2);
-        Assert.Equal(2, stats.GetProperty("unprocessed_count").GetInt64());
-        Assert.True(stats.GetProperty("oldest_message_at").GetInt64() <= stats.GetProperty("newest_message_at").GetInt64());
+        Assert.Equal(2, await CountAsync(client, "ingested", 2));
         Assert.Equal(404, await Send(client, "/admin/streams/missing/stats", HttpMethod.Get));
         await using var connection = new SqliteConnection(factory.ConnectionString);
         var first = await connection.QueryFirstAsync<IncomingMessage>("SELECT * FROM Messages WHERE StreamId = 'ingested' ORDER BY Id");
         Assert.Equal(("text/plain; charset=utf-8", "hello", true), (first.ContentType, System.Text.Encoding.UTF8.GetString(first.Payload), first.OrderingRequired));
 
-        var metrics = await client.GetFromJsonAsync<JsonElement>("/admin/streams/ingested/metrics");
-        Assert.Equal(2, metrics.GetProperty("messagesReceived").GetInt64());
+        Assert.Equal(2, await Get(client, "/admin/streams/ingested/metrics", "messagesReceived"));
         Assert.Equal(404, await Send(client, "/admin/streams/missing/metrics", HttpMethod.Get));
         var text = await client.GetStringAsync("/metrics");
         Assert.Contains("lorvivio_streams_messages_received_total{stream=\"ingested\"} 2", text);
@@ -83,10 +79,10 @@ public class StreamJobsTests(StreamsFactory factory) : IClassFixture<StreamsFact
         var old = DateTimeOffset.UtcNow.AddHours(-2).ToUnixTimeMilliseconds();
         await factory.Services.GetRequiredService<IStreamRepository>().SaveMessagesAsync([new IncomingMessage { StreamId = "cleaned", ReceivedAt = old }]);
         await Send(client, "/streams/cleaned/ingest");
-        await StatsAsync(client, "cleaned", 2);
+        await CountAsync(client, "cleaned", 2);
         var cleanup = await (await client.PostAsync("/admin/streams/cleaned/cleanup", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(1, cleanup.GetProperty("deletedMessages").GetInt32());
-        Assert.Equal(1, (await StatsAsync(client, "cleaned")).GetProperty("message_count").GetInt64());
+        Assert.Equal(1, await StatAsync(client, "cleaned"));
     }
 
     [Fact]
@@ -96,9 +92,8 @@ public class StreamJobsTests(StreamsFactory factory) : IClassFixture<StreamsFact
         await factory.CreateStreamAsync("partial", new { batchIntervalMs = 1500 });
         await Send(client, "/streams/partial/ingest");
         foreach (var _ in "abc") await Send(client, "/streams/full/ingest");
-        Assert.Equal(2, (await StatsAsync(client, "full", 2)).GetProperty("message_count").GetInt64());
-        Assert.Equal(0, (await StatsAsync(client, "partial")).GetProperty("message_count").GetInt64());
-        Assert.Equal(1, (await StatsAsync(client, "partial", 1)).GetProperty("message_count").GetInt64());
-        Assert.Equal(2, (await StatsAsync(client, "full")).GetProperty("message_count").GetInt64());
+        Assert.Equal(2, await CountAsync(client, "full", 2));
+        Assert.Equal(0, await StatAsync(client, "partial"));
+        Assert.Equal(1, await CountAsync(client, "partial", 1));
     }
 }

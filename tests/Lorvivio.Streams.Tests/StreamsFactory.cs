@@ -20,28 +20,31 @@ public class StreamsFactory : WebApplicationFactory<Program>
         builder.ConfigureAppConfiguration((_, c) => c.AddInMemoryCollection(
             new Dictionary<string, string?> { ["ConnectionStrings:Streams"] = ConnectionString }));
 
-    public async Task<HttpClient> CreateStreamAsync(string streamId, object? settings = null)
+    public async Task<HttpClient> CreateStreamAsync(string streamId, object? settings = null, params object[] relays)
     {
         var client = CreateClient();
         var body = JsonSerializer.SerializeToNode(settings ?? new { })!.AsObject();
         body["streamId"] = streamId;
         Assert.Equal(201, (int)(await client.PostAsJsonAsync("/admin/streams", body)).StatusCode);
+        foreach (var relay in relays) await client.PostAsJsonAsync($"/admin/streams/{streamId}/relays", relay);
         return client;
     }
 
-    public static async Task<int> Send(HttpClient client, string url, HttpMethod? method = null) =>
-        (int)(await client.SendAsync(new HttpRequestMessage(method ?? HttpMethod.Post, url) { Content = new StringContent("x") })).StatusCode;
+    public static async Task<int> Send(HttpClient client, string url, HttpMethod? method = null, string body = "x") =>
+        (int)(await client.SendAsync(new HttpRequestMessage(method ?? HttpMethod.Post, url) { Content = new StringContent(body) })).StatusCode;
 
-    /// <summary>Polls a stream's stats until its stored count is reached (or 5 s pass).</summary>
-    public static async Task<JsonElement> StatsAsync(HttpClient client, string streamId, long count = -1)
+    public static async Task<long> Get(HttpClient client, string url, string property) =>
+        (await client.GetFromJsonAsync<JsonElement>(url)).GetProperty(property).GetInt64();
+
+    /// <summary>Polls until done (or 5 s pass), then reads a figure of a stream's stats.</summary>
+    public static async Task<long> StatAsync(HttpClient client, string streamId, string property = "message_count", Func<Task<bool>>? done = null)
     {
-        for (var i = 0; ; i++)
-        {
-            var stats = await client.GetFromJsonAsync<JsonElement>($"/admin/streams/{streamId}/stats");
-            if (count < 0 || stats.GetProperty("message_count").GetInt64() == count || i == 100) return stats;
-            await Task.Delay(50);
-        }
+        for (var i = 0; i < 100 && done != null && !await done(); i++) await Task.Delay(50);
+        return await Get(client, $"/admin/streams/{streamId}/stats", property);
     }
+
+    public static Task<long> CountAsync(HttpClient client, string streamId, long count) =>
+        StatAsync(client, streamId, done: async () => await StatAsync(client, streamId) == count);
 
     public override async ValueTask DisposeAsync()
     {

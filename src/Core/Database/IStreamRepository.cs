@@ -13,4 +13,6 @@ public interface IStreamRepository
 
     /// <summary>Saves the messages in one transaction and sets their ids.</summary>
     Task SaveMessagesAsync(IReadOnlyList<IncomingMessage> messages);
+
+    Task MarkMessageProcessedAsync(long messageId);
 }

@@ -29,7 +29,6 @@ public class SqliteRepository : IStreamRepository, IRelayRepository
                 Id INTEGER PRIMARY KEY AUTOINCREMENT, StreamId TEXT NOT NULL, ContentType TEXT NOT NULL,
                 Payload BLOB NOT NULL, ReceivedAt INTEGER NOT NULL, OrderingRequired INTEGER NOT NULL,
                 Processed INTEGER NOT NULL DEFAULT 0);
-            CREATE INDEX IF NOT EXISTS IX_Messages_Stream ON Messages (StreamId, ReceivedAt);
             """);
     }
 
@@ -111,5 +110,18 @@ public class SqliteRepository : IStreamRepository, IRelayRepository
             VALUES (@StreamId, @EndpointUrl, @HttpMethod, @Headers, @TimeoutMs, @RetryAttempts, @RetryBackoffMs, @Enabled)
             RETURNING ConfigId
             """, relay);
+    }
+
+    public async Task<IReadOnlyList<RelayConfig>> GetEnabledRelayConfigsAsync(string streamId)
+    {
+        await using var connection = Open();
+        return (await connection.QueryAsync<RelayConfig>(
+            "SELECT * FROM RelayConfigs WHERE StreamId = @streamId AND Enabled = 1 ORDER BY ConfigId", new { streamId })).AsList();
+    }
+
+    public async Task MarkMessageProcessedAsync(long messageId)
+    {
+        await using var connection = Open();
+        await connection.ExecuteAsync("UPDATE Messages SET Processed = 1 WHERE Id = @messageId", new { messageId });
     }
 }
