@@ -84,7 +84,6 @@ public static class IngestEndpoints
             return Results.BadRequest(new { error = "X-Stream-Id header or stream query parameter required" });
         }
 
-        var result = await IngestMessageAsync(streamId, context, streamManager);
-        return result;
+        return await IngestMessageAsync(streamId, context, streamManager);
     }
 }
