@@ -7,11 +7,11 @@ public static class HealthEndpoints
 {
     public static void MapHealthEndpoints(this WebApplication app)
     {
-        app.MapGet("/health", GetHealthAsync);
+        app.MapGet("/health", GetHealth);
         app.MapGet("/health/ready", GetReadinessAsync);
     }
 
-    private static IResult GetHealthAsync()
+    private static IResult GetHealth()
     {
         return Results.Ok(new
         {
